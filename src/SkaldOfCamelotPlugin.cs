@@ -223,16 +223,16 @@ namespace SkaldOfCamelot
                     GameObject vfx = ZNetScene.instance.GetPrefab("vfx_sledge_iron_hit");
                     if (vfx != null) UnityEngine.Object.Instantiate(vfx, player.transform.position + Vector3.up, Quaternion.identity);
 
-                    // The effect is looked up by the hash of its name, so this string must match
-                    // the name set on the effect in ObjectDBAwakePostfix.
-                    player.GetSEMan().AddStatusEffect("Bardheim_CarryBuff".GetHashCode(), true, 0, 0f, -1);
+                    // The effect is looked up by the stable hash of its name, so this string must
+                    // match the name set on the effect in ObjectDBAwakePostfix.
+                    player.GetSEMan().AddStatusEffect("Bardheim_CarryBuff".GetStableHashCode(), true, 0, 0f, -1);
                 }
                 else if (bardheimName == "Bardheim_Lyre")
                 {
                     GameObject vfx = ZNetScene.instance.GetPrefab("vfx_Potion_health_medium");
                     if (vfx != null) UnityEngine.Object.Instantiate(vfx, player.transform.position + Vector3.up, Quaternion.identity);
 
-                    player.GetSEMan().AddStatusEffect("Bardheim_HealBuff".GetHashCode(), true, 0, 0f, -1);
+                    player.GetSEMan().AddStatusEffect("Bardheim_HealBuff".GetStableHashCode(), true, 0, 0f, -1);
                 }
                 else
                 {

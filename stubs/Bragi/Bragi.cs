@@ -87,7 +87,7 @@ namespace Bragi
     {
         public static void ExtendRestBuff(Player player)
         {
-            if (player != null) player.GetSEMan().AddStatusEffect("Rested".GetHashCode(), true, 0, 0f, -1);
+            if (player != null) player.GetSEMan().AddStatusEffect("Rested".GetStableHashCode(), true, 0, 0f, -1);
         }
     }
 }

@@ -4,6 +4,20 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+public static class StringExtensionMethods
+{
+    /// <summary>A hash of the characters alone (FNV-1a), the same in every process, unlike GetHashCode.</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        uint hash = 2166136261;
+        foreach (char c in str)
+        {
+            hash = (hash ^ c) * 16777619;
+        }
+        return (int)hash;
+    }
+}
+
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
@@ -78,13 +92,13 @@ public class SEMan
     /// <summary>The effects active on the character.</summary>
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    /// <summary>Makes ObjectDB's effect whose name hashes to nameHash active, once.</summary>
+    /// <summary>Makes ObjectDB's effect whose name's stable hash is nameHash active, once.</summary>
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime, int itemLevel, float skillLevel, int casterID)
     {
-        StatusEffect effect = m_statusEffects.Find(se => se.name.GetHashCode() == nameHash);
+        StatusEffect effect = m_statusEffects.Find(se => se.name.GetStableHashCode() == nameHash);
         if (effect == null && ObjectDB.instance != null)
         {
-            effect = ObjectDB.instance.m_StatusEffects.Find(se => se.name.GetHashCode() == nameHash);
+            effect = ObjectDB.instance.m_StatusEffects.Find(se => se.name.GetStableHashCode() == nameHash);
             if (effect != null) m_statusEffects.Add(effect);
         }
         return effect;
