@@ -50,7 +50,7 @@ namespace SkaldOfCamelot
                     if (songs != null)
                     {
                         // We collect the songs to remove
-                        List<object> toKeep = new List<object>();
+                        List<object> toRemove = new List<object>();
                         // Songs are collected first and removed in a second pass, because removing
                         // from an IList while enumerating it would throw.
                         foreach (var song in songs)
@@ -59,14 +59,14 @@ namespace SkaldOfCamelot
                             // Everything that is not one of our custom songs goes
                             if (id != "epic_flute_custom" && id != "tambour_midgard_custom" && id != "lyre_hibernia_custom")
                             {
-                                toKeep.Add(song);
+                                toRemove.Add(song);
                             }
                         }
                         
                         // Remove the collected songs
-                        foreach (var k in toKeep)
+                        foreach (var song in toRemove)
                         {
-                            songs.Remove(k);
+                            songs.Remove(song);
                         }
                         
                         Logger.LogInfo($"[SkaldOfCamelot] Cleaned up default Bragi songs. Custom songs loaded: {songs.Count}");
