@@ -203,7 +203,7 @@ namespace SkaldOfCamelot
             {
                 // Scan equipped items to find which Bardheim instrument is worn
                 string bardheimName = "";
-                foreach (var item in ((Humanoid)Player.m_localPlayer).GetInventory().GetEquippedItems())
+                foreach (var item in Player.m_localPlayer.GetInventory().GetEquippedItems())
                 {
                     if (item.m_dropPrefab != null)
                     {
